@@ -27,12 +27,11 @@ namespace RConTool {
         public string Type { get; set; }
         public string ToJsonString()
         {
-            const string comma = "\", ";
             const string q = "\"";
             const string colon = "\":";
             // The keys come out as "Name", "value" and "type", and every value is written as a
-            // quoted string. Values are inserted exactly as stored, with no escaping.
-            return "{" + q + "Name" + colon + q + Name + q + "," + q + "value" + colon + q + Value + comma + q + "type" + colon + q + Type + "\"}";
+            // quoted JSON string, escaped, so a backslash or a double quote keeps its meaning.
+            return "{" + q + "Name" + colon + JsonConvert.ToString(Name) + "," + q + "value" + colon + JsonConvert.ToString(Value) + ", " + q + "type" + colon + JsonConvert.ToString(Type) + "}";
         }
     }
 

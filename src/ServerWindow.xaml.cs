@@ -410,9 +410,9 @@ namespace RConTool
         private void ConfigComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             // Runs on selection changes and also directly from SendChangesButton_Click with null
-            // arguments. With no items there is nothing to look up. The shown value comes from
-            // _configList, i.e. the last synced values.
-            if (ConfigComboBox.Items.Count > 0)
+            // arguments. With no item selected there is nothing to look up. The shown value comes
+            // from _configList, i.e. the last synced values.
+            if (ConfigComboBox.SelectedValue != null)
             {
                 NewConfigValueBox.Clear();
                 CurrentConfigValueBox.Text = _configList.Find(x => x.Name == ConfigComboBox.SelectedValue.ToString()).Value;
@@ -449,15 +449,18 @@ namespace RConTool
         }
 
         /// <summary>
-        /// Parses a config reply into _configList and adds each name to ConfigComboBox. Returns
-        /// null, leaving _configList as it was, when the reply is not a JSON object.
+        /// Parses a config reply into _configList and adds each name not yet listed to
+        /// ConfigComboBox, so the selection stays. Returns null, leaving _configList as it was, when
+        /// the reply is not a JSON object holding config_items.items.
         /// </summary>
         private List<JsonConfigItem> SetConfigItems(string configList)
         {
             JObject jsonlist;
+            int NumItems;
             try
             {
                 jsonlist = JObject.Parse(configList.ToString());
+                NumItems = jsonlist["config_items"]["items"].ToList().Count;
             }
             catch
             {
@@ -465,16 +468,17 @@ namespace RConTool
                 return null;
             }
 
-            // Only the parse is guarded. The reply must hold config_items.items, each with name,
-            // value and type, or the indexing below throws out of this method. _configList is
-            // replaced only after a successful parse.
-            int NumItems = jsonlist["config_items"]["items"].ToList().Count;
+            // Each item must hold name, value and type, or the indexing below throws out of this
+            // method. _configList is replaced only after a successful parse.
             _configList = new List<JsonConfigItem>();
             for (int i = 0; i < NumItems; ++i)
             {
                 JsonConfigItem item = new JsonConfigItem() { Name = jsonlist["config_items"]["items"][i]["name"].ToString(), Value = jsonlist["config_items"]["items"][i]["value"].ToString(), Type = jsonlist["config_items"]["items"][i]["type"].ToString() };
                 _configList.Add(item);
-                ConfigComboBox.Items.Add(item.Name);
+                if (!ConfigComboBox.Items.Contains(item.Name))
+                {
+                    ConfigComboBox.Items.Add(item.Name);
+                }
             }
 
             return _configList;
@@ -486,6 +490,11 @@ namespace RConTool
             // so at 40 even re-editing a name already queued is refused.
             if (_configChangesList.Count < 40)
             {
+                // With no item selected there is nothing to change.
+                if (ConfigComboBox.SelectedValue == null)
+                {
+                    return;
+                }
                 // Type is copied from the synced item with this name; the new value is sent as the
                 // typed text.
                 JsonConfigItem changedItem = new JsonConfigItem() { Name = ConfigComboBox.SelectedValue.ToString(), Value = NewConfigValueBox.Text, Type = _configList.Find(x => x.Name == ConfigComboBox.SelectedValue.ToString()).Type };
@@ -578,7 +587,7 @@ namespace RConTool
 
             // Only the counts are compared. When they differ, the box is rebuilt from the full
             // "Chat Messages" array.
-            if (JSON != null && JSON.HasValues && JSON["Chat Messages"].ToList().Count != ChatBox.Items.Count)
+            if (JSON != null && JSON.HasValues && JSON["Chat Messages"] != null && JSON["Chat Messages"].ToList().Count != ChatBox.Items.Count)
             {
                 ChatBox.Items.Clear();
                 for (int i = 0; i < JSON["Chat Messages"].ToList().Count; ++i)
@@ -613,7 +622,7 @@ namespace RConTool
             // Only the counts are compared. When they differ, the box is rebuilt from the full
             // "Log Events" array. An unchanged count leaves the box as it is, even if the entries
             // differ.
-            if (JSON != null && JSON.HasValues && JSON["Log Events"].ToList().Count != LogBox.Items.Count)
+            if (JSON != null && JSON.HasValues && JSON["Log Events"] != null && JSON["Log Events"].ToList().Count != LogBox.Items.Count)
             {
                 LogBox.Items.Clear();
                 for (int i = 0; i < JSON["Log Events"].ToList().Count; ++i)

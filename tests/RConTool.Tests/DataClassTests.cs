@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Newtonsoft.Json.Linq;
 using RConTool;
 using Xunit;
 
@@ -12,6 +13,9 @@ namespace RConTool.Tests
             var item = new JsonConfigItem { Name = "MaxPlayers", Value = "64", Type = "int" };
 
             Assert.Equal("{\"Name\":\"MaxPlayers\",\"value\":\"64\", \"type\":\"int\"}", item.ToJsonString());
+
+            var path = new JsonConfigItem { Name = "LogFolder", Value = "C:\\Server \"One\"\\Logs", Type = "string" };
+            Assert.Equal(path.Value, (string)JObject.Parse(path.ToJsonString())["value"]);
         }
 
         [Fact]

@@ -34,7 +34,7 @@ namespace RConTool.Tests
         /// </summary>
         private static string Call(Func<StringBuilder, int> request)
         {
-            StringBuilder response = new StringBuilder(15000);
+            StringBuilder response = new StringBuilder(ServerWindow.MAXBUFFERSIZE);
             int size = request(response);
             return response.ToString().Substring(0, size);
         }
@@ -180,7 +180,7 @@ namespace RConTool.Tests
         [Fact]
         public void FailedRequestsGiveAnEmptyReply()
         {
-            StringBuilder response = new StringBuilder(15000);
+            StringBuilder response = new StringBuilder(ServerWindow.MAXBUFFERSIZE);
             Assert.Equal(0, GameSyncRequest(_client, response, "wrong"));
             Assert.Equal("", response.ToString());
 
@@ -188,7 +188,7 @@ namespace RConTool.Tests
             listener.Start();
             int closedPort = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            response = new StringBuilder(15000);
+            response = new StringBuilder(ServerWindow.MAXBUFFERSIZE);
             Assert.Equal(0, PingServer(MakeClient("127.0.0.1:" + closedPort), response));
             Assert.Equal("", response.ToString());
         }

@@ -179,7 +179,7 @@ namespace RConTool
             {
                 try
                 {
-                    var JSONOBJECT = JObject.Parse(jsonResponse);
+                    JObject.Parse(jsonResponse);
                     Connected = true;
                 }
                 catch
@@ -338,7 +338,7 @@ namespace RConTool
             {
                 // The parse only checks that the text is a JSON object. The text is sent exactly
                 // as typed, and the reply is shown unformatted.
-                var JSONOBJECT = JObject.Parse(RequestBox.Text);
+                JObject.Parse(RequestBox.Text);
             }
             catch
             {
@@ -459,7 +459,7 @@ namespace RConTool
             int NumItems;
             try
             {
-                jsonlist = JObject.Parse(configList.ToString());
+                jsonlist = JObject.Parse(configList);
                 NumItems = jsonlist["config_items"]["items"].ToList().Count;
             }
             catch
